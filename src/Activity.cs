@@ -35,7 +35,6 @@ namespace ActivitiesInterface
 
         public void Run ()
         {
-            DateTime startTime = DateTime.Now;
             // Clear any user action left from a previous run before the step resets and runs
             // again.
             _activityContent.UserAction = UserAction.Accepted;
